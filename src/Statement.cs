@@ -21,6 +21,21 @@ namespace FluentStatement
   protected Statement() { throw new NotSupportedException(); }
 
   /// <summary>
+  /// 开始语句链。
+  /// </summary>
+  /// <param name="block"></param>
+  /// <returns></returns>
+  public static Statement Start(Func<Statement, Statement> block) { throw new NotSupportedException(); }
+
+  /// <summary>
+  /// 开始语句链，并返回类型为T的值。
+  /// </summary>
+  /// <typeparam name="T"></typeparam>
+  /// <param name="block"></param>
+  /// <returns></returns>
+  public static T Start<T>(Func<Statement, Statement> block) { throw new NotSupportedException(); }
+
+  /// <summary>
   /// 空操作。
   /// </summary>
   /// <returns></returns>
@@ -48,6 +63,23 @@ namespace FluentStatement
   /// <param name="value"></param>
   /// <returns></returns>
   public Statement Return<T>(T value) { throw new NotSupportedException(); }
+
+  /// <summary>
+  /// 内联调用Lambda表达式。
+  /// </summary>
+  /// <param name="lambda"></param>
+  /// <param name="args"></param>
+  /// <returns></returns>
+  public Statement Invoke(LambdaExpression lambda, params object[] args) { throw new NotSupportedException(); }
+
+  /// <summary>
+  /// 内联调用Lambda表达式，并获取其值。
+  /// </summary>
+  /// <typeparam name="T"></typeparam>
+  /// <param name="lambda"></param>
+  /// <param name="args"></param>
+  /// <returns></returns>
+  public T Invoke<T>(LambdaExpression lambda, params object[] args) { throw new NotSupportedException(); }
 
   /// <summary>
   /// 执行一组操作。
@@ -138,6 +170,20 @@ namespace FluentStatement
   /// <typeparam name="T"></typeparam>
   /// <returns></returns>
   public T DefaultValue<T>() { throw new NotSupportedException(); }
+
+  /// <summary>
+  /// 定义标签。
+  /// </summary>
+  /// <param name="name"></param>
+  /// <returns></returns>
+  public Statement Label(string name) { throw new NotSupportedException(); }
+
+  /// <summary>
+  /// 跳至标签。
+  /// </summary>
+  /// <param name="name"></param>
+  /// <returns></returns>
+  public Statement Goto(string name) { throw new NotSupportedException(); }
 
   /// <summary>
   /// 当条件满足时执行循环。
