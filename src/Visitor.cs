@@ -429,7 +429,7 @@ namespace FluentStatement
             // Each loop registers its continue and break targets while its condition and body are
             // visited, so Break and Continue inside can find them. The finally block removes them
             // even when visiting throws.
-            Breaks.Enqueue(Tuple.Create(continueTarget, breakTarget));
+            Breaks.Push(Tuple.Create(continueTarget, breakTarget));
             try
             {
                 var condition = Visit(node.Arguments[0]);
@@ -442,7 +442,7 @@ namespace FluentStatement
             }
             finally
             {
-                Breaks.Dequeue();
+                Breaks.Pop();
             }
         }
 
@@ -450,7 +450,7 @@ namespace FluentStatement
         {
             var continueTarget = Expression.Label();
             var breakTarget = Expression.Label();
-            Breaks.Enqueue(Tuple.Create(continueTarget, breakTarget));
+            Breaks.Push(Tuple.Create(continueTarget, breakTarget));
             try
             {
                 var body = ExpressionOfType<Expression>(Visit(node.Arguments[0])) ?? Expression.Empty();
@@ -461,7 +461,7 @@ namespace FluentStatement
             }
             finally
             {
-                Breaks.Dequeue();
+                Breaks.Pop();
             }
         }
 
@@ -469,7 +469,7 @@ namespace FluentStatement
         {
             var continueTarget = Expression.Label();
             var breakTarget = Expression.Label();
-            Breaks.Enqueue(Tuple.Create(continueTarget, breakTarget));
+            Breaks.Push(Tuple.Create(continueTarget, breakTarget));
             try
             {
                 var body = ExpressionOfType<Expression>(Visit(node.Arguments[0])) ?? Expression.Empty();
@@ -480,7 +480,7 @@ namespace FluentStatement
             }
             finally
             {
-                Breaks.Dequeue();
+                Breaks.Pop();
             }
         }
 
@@ -495,7 +495,7 @@ namespace FluentStatement
             var breakTarget = Expression.Label();
             var blockVariables = new List<ParameterExpression>();
             var block = new List<Expression>();
-            Breaks.Enqueue(Tuple.Create(continueTarget, breakTarget));
+            Breaks.Push(Tuple.Create(continueTarget, breakTarget));
             try
             {
                 ParameterExpression[] @params = null;
@@ -542,7 +542,7 @@ namespace FluentStatement
             }
             finally
             {
-                Breaks.Dequeue();
+                Breaks.Pop();
             }
         }
 
@@ -550,7 +550,7 @@ namespace FluentStatement
         {
             var continueTarget = Expression.Label();
             var breakTarget = Expression.Label();
-            Breaks.Enqueue(Tuple.Create(continueTarget, breakTarget));
+            Breaks.Push(Tuple.Create(continueTarget, breakTarget));
             try
             {
                 var enumerable = Visit(node.Arguments[0]);
@@ -570,7 +570,7 @@ namespace FluentStatement
             }
             finally
             {
-                Breaks.Dequeue();
+                Breaks.Pop();
             }
         }
 
@@ -987,7 +987,7 @@ namespace FluentStatement
         /// </summary>
         protected readonly Dictionary<ParameterExpression, Tuple<Dictionary<MemberInfo, ParameterExpression>, ParameterExpression>> Locals
             = new Dictionary<ParameterExpression, Tuple<Dictionary<MemberInfo, ParameterExpression>, ParameterExpression>>();
-        protected readonly Queue<Tuple<LabelTarget, LabelTarget>> Breaks = new Queue<Tuple<LabelTarget, LabelTarget>>();
+        protected readonly Stack<Tuple<LabelTarget, LabelTarget>> Breaks = new Stack<Tuple<LabelTarget, LabelTarget>>();
         protected readonly Dictionary<string, LabelTarget> Labels = new Dictionary<string, LabelTarget>();
         /// <summary>
         /// Targets made by gotos whose label has not been defined yet.
