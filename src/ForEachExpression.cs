@@ -377,6 +377,7 @@ namespace FluentStatement
 				vars,
 				new Expression[] {
 					Expression.Assign(loopvar, this.Enumerable),
+					Expression.Assign(loopint, Expression.Constant(0)),
 					ExpressionEx.For(
 						Expression.PostIncrementAssign(loopint),
 						Expression.LessThan(loopint, Expression.ArrayLength(loopvar)),
