@@ -100,6 +100,8 @@ namespace FluentStatement
       Expression expression = Expression.Block(
         parameters,
 
+        Expression.Assign(ok, Expression.Constant(false)),
+
         Expression.TryFinally(
           Expression.Block(
             Expression.Assign(
