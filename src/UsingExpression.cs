@@ -90,10 +90,11 @@ namespace FluentStatement
             ParameterExpression inner_disposable = Expression.Variable(Disposable.Type);
             body_variables.Add(inner_disposable);
 
-            // On this path the assignment lands inside the try block. If evaluating the resource
-            // throws, the finally still runs with the variable at its default.
-            bool isnullable = Disposable.Type.IsNullable();
-            if (!isnullable)
+            // A struct resource is never null: it is assigned before the try and disposed with no null
+            // test. On the other paths the assignment lands inside the try block. If evaluating the
+            // resource throws, the finally still runs with the variable at its default.
+            bool isvalue = Disposable.Type.IsValueType && !Disposable.Type.IsNullable();
+            if (!isvalue)
                 body_expressions.Add(Expression.Assign(inner_disposable, Disposable)); // Disposable object could have an implicit case operator that creates new instances each time -- adding in an Assign prior to the TryFinally prevents that
 
             LambdaExpression as_lambda = Body as LambdaExpression;
@@ -111,7 +112,7 @@ namespace FluentStatement
             #region Generate Output
 
             Expression output;
-            if (isnullable)
+            if (isvalue)
                 output = Expression.Block(
                     body_variables,
                     Expression.Assign(inner_disposable, Disposable),
@@ -121,7 +122,7 @@ namespace FluentStatement
                     )
                 );
             else
-                if (Disposable.Type.IsValueType)
+                if (Disposable.Type.IsNullable())
                 {
                     PropertyInfo hasvalue = Disposable.Type.GetProperty("HasValue");
                     PropertyInfo value = Disposable.Type.GetProperty("Value");
