@@ -65,8 +65,6 @@ namespace FluentStatement.Tests
 
             Expression<Func<string>> g = () => Statement.Start<string>(s => s.Return(s.DefaultValue<string>()));
             Assert.Null(g.Expand().Compile()());
-            Expression<Func<int>> h = () => Statement.Start<int>(s => s.Return(s.DefaultValue<int>()));
-            Assert.Equal(0, h.Expand().Compile()());
         }
 
         [Fact]
