@@ -32,7 +32,7 @@ namespace FluentStatement
 				throw new ArgumentNullException("body");
 
 			// A void break label is accepted whatever the body's type.
-			if (@break != null && @break.Type != typeof(void) && !TypeEx.IsSimplyAssignableFrom(body.Type, @break.Type))
+			if (@break != null && @break.Type != typeof(void) && !TypeEx.IsSimplyAssignableFrom(@break.Type, body.Type))
 				throw new ArgumentException("@break");
 
 			Increment2 = increment;
@@ -137,10 +137,10 @@ namespace FluentStatement
 			{
 				// No continue label is given to Loop, because continue already has its own point
 				// inside the block.
-				loopexpr = Expression.Loop(
-					Expression.Block(new[] { ret }, blocks),
+				loopexpr = Expression.Block(new[] { ret }, Expression.Assign(ret, Expression.Default(Type)), Expression.Loop(
+					Expression.Block(blocks),
 					BreakLabel
-				);
+				));
 			}
 			else
 			{

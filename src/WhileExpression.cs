@@ -28,7 +28,7 @@ namespace FluentStatement
 				throw new ArgumentNullException("body");
 
 			// The break label's type must accept the body type, even for a void label.
-			if (@break != null && !TypeEx.IsSimplyAssignableFrom(body.Type, @break.Type))
+			if (@break != null && !TypeEx.IsSimplyAssignableFrom(@break.Type, body.Type))
 				throw new ArgumentException("@break");
 
 			Condition2 = condition;
@@ -106,22 +106,19 @@ namespace FluentStatement
 
 			Expression loopexpr;
 
-			// ret is scoped inside the loop block, so the break carries the value it held when the
-			// condition was tested, not a value from before the loop.
+			// ret is scoped outside the loop block and set to default before it, so it keeps the last
+			// body value from pass to pass, and a loop that runs no pass yields default.
 			if (ret != null)
 			{
 				blocks.Add(
 					Expression.Assign(ret, Body)
 				);
 
-				loopexpr = Expression.Loop(
-					Expression.Block(
-						new[] { ret },
-						blocks
-					),
+				loopexpr = Expression.Block(new[] { ret }, Expression.Assign(ret, Expression.Default(Type)), Expression.Loop(
+					Expression.Block(blocks),
 					BreakLabel,
 					ContinueLabel
-				);
+				));
 			}
 			else
 			{

@@ -282,7 +282,15 @@ namespace FluentStatement.Tests
                 Expression.Add(Expression.Add(Expression.Multiply(i, Expression.Constant(100)), Expression.Multiply(w, Expression.Constant(1000))),
                     ExpressionEx.ForEach(Expression.Constant(new[] { 1, 2, 3 }), Expression.Lambda(Expression.Multiply(v, Expression.Constant(10)), v))));
             Assert.Equal(1200 + 3000 + 30, Expression.Lambda<Func<int>>(body).Compile()());
+            Assert.Equal(1200 + 3000 + 30, Expression.Lambda<Func<int>>(body).Compile(preferInterpretation: true)());
             Assert.True(resource.Disposed);
+
+            // A valued loop that runs no pass on a later run yields default, not the earlier run's value.
+            var jagged = Expression.Parameter(typeof(int[][]), "jagged");
+            var a = Expression.Parameter(typeof(int[]), "a");
+            var nested = Expression.Block(new[] { w }, Expression.Assign(w, Expression.Constant(0)),
+                ExpressionEx.ForEach(jagged, Expression.Lambda(Expression.AddAssign(w, ExpressionEx.ForEach(a, Expression.Lambda(v, v))), a)), w);
+            Assert.Equal(3, Expression.Lambda<Func<int[][], int>>(nested, jagged).Compile()(new[] { new[] { 1, 2, 3 }, new int[0] }));
 
             Assert.Throws<ArgumentException>(() => ExpressionEx.While(Expression.Constant(1), Expression.Empty()));
             Assert.Throws<ArgumentException>(() => ExpressionEx.TryLock(gate, Expression.Constant(10L), Expression.Lambda(Expression.Empty(), ok)));
