@@ -21,7 +21,7 @@ namespace FluentStatement
 
    // A supplied break label must take the body's type, because the loop's value leaves through
    // that label.
-   if ( @break != null ) if ( ! Utilities.TypeEx.IsSimplyAssignableFrom( body.Type, @break.Type ) ) throw new ArgumentException( "@break" );
+   if ( @break != null ) if ( ! Utilities.TypeEx.IsSimplyAssignableFrom( @break.Type, body.Type ) ) throw new ArgumentException( "@break" );
 
    Body2 = body;
 

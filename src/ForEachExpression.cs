@@ -40,7 +40,7 @@ namespace FluentStatement
 
 			// A valued break label must accept the body's result type; a void break label is
 			// accepted whatever the body returns.
-			if (@break != null && @break.Type != typeof(void) && !TypeEx.IsSimplyAssignableFrom(body.Body.Type, @break.Type))
+			if (@break != null && @break.Type != typeof(void) && !TypeEx.IsSimplyAssignableFrom(@break.Type, body.Body.Type))
 				throw new ArgumentException("@break");
 
 			Enumerable2 = enumerable;
