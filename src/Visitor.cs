@@ -377,8 +377,8 @@ namespace FluentStatement
         {
             var result = method == ValueT ? Visit(node.Arguments[0]) : null;
             Type type = null;
-            // The assignment to type happens only in the third clause. In the other cases, line
-            // 331 reads the generic argument itself.
+            // The assignment to type happens only in the third clause. In the other cases, the
+            // Default call below reads the generic argument itself.
             if (result == null || result.Type == typeof(void) || (result.Type == typeof(Statement) && (type = node.Method.GetGenericArguments()[0]) != result.Type))
             {
                 var defaultValue = Expression.Default(type ?? node.Method.GetGenericArguments()[0]);
@@ -424,12 +424,12 @@ namespace FluentStatement
 
         protected Expression WhileStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
         {
-            var continueTarget = Expression.Label();
             var breakTarget = Expression.Label();
+            var continueTarget = Expression.Label();
             // Each loop registers its continue and break targets while its condition and body are
             // visited, so Break and Continue inside can find them. The finally block removes them
             // even when visiting throws.
-            Breaks.Push(Tuple.Create(continueTarget, breakTarget));
+            Breaks.Push(Tuple.Create(breakTarget, continueTarget));
             try
             {
                 var condition = Visit(node.Arguments[0]);
@@ -437,7 +437,7 @@ namespace FluentStatement
                 // A loop body must be void. A body with a value is wrapped so its value is
                 // discarded.
                 var bodyv = MakeVoid(body);
-                var @while = ExpressionEx.While(condition, bodyv, continueTarget, breakTarget);
+                var @while = ExpressionEx.While(condition, bodyv, breakTarget, continueTarget);
                 return @while;
             }
             finally
@@ -448,15 +448,15 @@ namespace FluentStatement
 
         protected Expression DoWhileStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
         {
-            var continueTarget = Expression.Label();
             var breakTarget = Expression.Label();
-            Breaks.Push(Tuple.Create(continueTarget, breakTarget));
+            var continueTarget = Expression.Label();
+            Breaks.Push(Tuple.Create(breakTarget, continueTarget));
             try
             {
                 var body = ExpressionOfType<Expression>(Visit(node.Arguments[0])) ?? Expression.Empty();
                 var bodyv = MakeVoid(body);
                 var condition = Visit(node.Arguments[1]);
-                var doWhile = ExpressionEx.DoWhile(bodyv, condition, continueTarget, breakTarget);
+                var doWhile = ExpressionEx.DoWhile(bodyv, condition, breakTarget, continueTarget);
                 return doWhile;
             }
             finally
@@ -467,15 +467,15 @@ namespace FluentStatement
 
         protected Expression DoUntilStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
         {
-            var continueTarget = Expression.Label();
             var breakTarget = Expression.Label();
-            Breaks.Push(Tuple.Create(continueTarget, breakTarget));
+            var continueTarget = Expression.Label();
+            Breaks.Push(Tuple.Create(breakTarget, continueTarget));
             try
             {
                 var body = ExpressionOfType<Expression>(Visit(node.Arguments[0])) ?? Expression.Empty();
                 var bodyv = MakeVoid(body);
                 var condition = Visit(node.Arguments[1]);
-                var doUntil = ExpressionEx.DoUntil(bodyv, condition, continueTarget, breakTarget);
+                var doUntil = ExpressionEx.DoUntil(bodyv, condition, breakTarget, continueTarget);
                 return doUntil;
             }
             finally
@@ -491,11 +491,11 @@ namespace FluentStatement
             var increment = ExpressionOfType<LambdaExpression>(node.Arguments[2]);
             var body = ExpressionOfType<LambdaExpression>(node.Arguments[3]);
 
-            var continueTarget = Expression.Label();
             var breakTarget = Expression.Label();
+            var continueTarget = Expression.Label();
             var blockVariables = new List<ParameterExpression>();
             var block = new List<Expression>();
-            Breaks.Push(Tuple.Create(continueTarget, breakTarget));
+            Breaks.Push(Tuple.Create(breakTarget, continueTarget));
             try
             {
                 ParameterExpression[] @params = null;
@@ -527,7 +527,7 @@ namespace FluentStatement
                 var bodyv = VisitBodyLambda(body) ?? Expression.Empty();
                 var bodyvv = MakeVoid(bodyv);
                 var incrementv = VisitBodyLambda(increment) ?? Expression.Empty();
-                Expression @for = ExpressionEx.For(incrementv, conditionv, bodyvv, continueTarget, breakTarget);
+                Expression @for = ExpressionEx.For(incrementv, conditionv, bodyvv, breakTarget, continueTarget);
 
                 if (@params != null)
                 {
@@ -548,9 +548,9 @@ namespace FluentStatement
 
         protected Expression ForEachTStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
         {
-            var continueTarget = Expression.Label();
             var breakTarget = Expression.Label();
-            Breaks.Push(Tuple.Create(continueTarget, breakTarget));
+            var continueTarget = Expression.Label();
+            Breaks.Push(Tuple.Create(breakTarget, continueTarget));
             try
             {
                 var enumerable = Visit(node.Arguments[0]);
@@ -560,12 +560,12 @@ namespace FluentStatement
                 var body = ExpressionOfType<LambdaExpression>(node.Arguments[1]);
                 if (body == null)
                     throw new NotSupportedException();
-                var item = VisitBodyLambda(body) ?? Expression.Empty();
-                var itemv = MakeVoid(item);
+                var bodyv = VisitBodyLambda(body) ?? Expression.Empty();
+                var bodyvv = MakeVoid(bodyv);
                 // The body is rebuilt as a lambda over the original item parameter, so the foreach
                 // helper can bind each element to that parameter.
-                var lambda = Expression.Lambda(itemv, body.Parameters);
-                var @for = ExpressionEx.ForEach(enumerable, lambda, continueTarget, breakTarget);
+                var lambda = Expression.Lambda(bodyvv, body.Parameters);
+                var @for = ExpressionEx.ForEach(enumerable, lambda, breakTarget, continueTarget);
                 return @for;
             }
             finally
@@ -711,22 +711,22 @@ namespace FluentStatement
 
         protected Expression LockStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
         {
-            var statement = Visit(node.Arguments[0]);
-            var @object = Visit(node.Arguments[1]);
-            var @lock = ExpressionEx.Lock(statement, @object);
+            var @object = Visit(node.Arguments[0]);
+            var body = Visit(node.Arguments[1]);
+            var @lock = ExpressionEx.Lock(@object, body);
             return @lock;
         }
 
         protected Expression TryLockStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
         {
-            var statement = Visit(node.Arguments[0]);
-            var @object = Visit(node.Arguments[1]);
-            var @lambda = ExpressionOfType<LambdaExpression>(node.Arguments[2]);
+            var @object = Visit(node.Arguments[0]);
+            var timeout = Visit(node.Arguments[1]);
+            var lambda = ExpressionOfType<LambdaExpression>(node.Arguments[2]);
             var body = VisitBodyLambda(lambda);
             // When the lambda has no body, an empty lambda over a bool parameter is built to keep
             // the delegate shape TryLock expects.
             var function = body != null ? Expression.Lambda(body, lambda.Parameters) : Expression.Lambda(Expression.Empty(), Expression.Parameter(typeof(bool)));
-            var @lock = ExpressionEx.TryLock(statement, @object, function);
+            var @lock = ExpressionEx.TryLock(@object, timeout, function);
             return @lock;
         }
 
