@@ -67,7 +67,7 @@ namespace FluentStatement
 
    else blocks.Add( Body );
 
-   Expression epxr;
+   Expression expr;
 
    LabelTarget continueLabel = null;
 
@@ -83,11 +83,11 @@ namespace FluentStatement
    }
    else continueLabel = ContinueLabel;
 
-   if ( variable != null ) epxr = Loop( Block( new [] { variable }, blocks ), BreakLabel, continueLabel );
+   if ( variable != null ) expr = Loop( Block( new [] { variable }, blocks ), BreakLabel, continueLabel );
 
-   else epxr = Loop( Block( blocks ), BreakLabel, continueLabel );
+   else expr = Loop( Block( blocks ), BreakLabel, continueLabel );
 
-   return epxr;
+   return expr;
   }
 
   protected readonly Expression Body2, Condition2, Expression2;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System;
 
-using T = System.Type;
-
 namespace FluentStatement
 {
  /// <summary>
@@ -36,7 +34,7 @@ namespace FluentStatement
 
   public override bool CanReduce { get { return true; } }
 
-  public override T Type { get { return Body.Type; } }
+  public override Type Type { get { return Body.Type; } }
 
   public override Expression Reduce()
   {
@@ -62,9 +60,7 @@ namespace FluentStatement
    // The taken flag starts false outside the try so the finally only calls Monitor.Exit when
    // Monitor.Enter actually set it; an exception thrown before acquisition never releases an
    // unheld lock.
-   var epxr = Block( new []{ @object, taken }, Assign( taken, Constant( false ) ), TryFinally( Block( exprs ), IfThen( taken, Call( MonitorExit, @object ) ) ) );
-
-   return epxr;
+   return Block( new []{ @object, taken }, Assign( taken, Constant( false ) ), TryFinally( Block( exprs ), IfThen( taken, Call( MonitorExit, @object ) ) ) );
   }
 
   protected readonly Expression Object2, Body2, Expression2;
