@@ -235,12 +235,12 @@ namespace FluentStatement
 			// Enumerator of the resolved GetEnumerator return type, called directly so struct
 			// enumerators are not boxed.
 			var etype = GetEnumerator.ReturnType;
-			var element = Expression.Variable(GetEnumerator.ReturnType);
+			var enumerator = Expression.Variable(etype);
 			var item = Body.Parameters[0];
 			ParameterExpression ret = null;
 
 			var vars = new List<ParameterExpression>();
-			vars.Add(element);
+			vars.Add(enumerator);
 			vars.Add(item);
 
 			if (Type != typeof(void))
@@ -255,14 +255,14 @@ namespace FluentStatement
 			// breaks with the default value of ret.
 			blocks.Add(
 				Expression.IfThen(
-					Expression.Not(Expression.Call(element, MoveNext)),
+					Expression.Not(Expression.Call(enumerator, MoveNext)),
 					Expression.Break(BreakLabel, ret)
 				)
 			);
 			blocks.Add(
 				Expression.Assign(
 					item,
-					Expression.Property(element, Current)
+					Expression.Property(enumerator, Current)
 				)
 			);
 
@@ -278,8 +278,8 @@ namespace FluentStatement
 				blocks.Add(Body.Body);
 			}
 
-			List<ParameterExpression> vars2 = null;
-			List<Expression> blocks2 = null;
+			List<ParameterExpression> finallyVars = null;
+			List<Expression> finallyBlocks = null;
 
 			var isdisp = typeof(IDisposable).IsAssignableFrom(etype);
 			// An unsealed enumerator type may have a subclass that implements IDisposable at run
@@ -288,22 +288,22 @@ namespace FluentStatement
 
 			if (istryfinally)
 			{
-				vars2 = new List<ParameterExpression>();
-				blocks2 = new List<Expression>();
+				finallyVars = new List<ParameterExpression>();
+				finallyBlocks = new List<Expression>();
 
 				// A value type is never null, so Dispose needs no null check.
 				if (etype.IsValueType)
 				{
-					blocks2.Add(
-						Expression.Call(element, IDisposableDispose)
+					finallyBlocks.Add(
+						Expression.Call(enumerator, IDisposableDispose)
 					);
 				}
 				else if (isdisp)
 				{
-					blocks2.Add(
+					finallyBlocks.Add(
 						Expression.IfThen(
-							Expression.ReferenceNotEqual(element, Expression.Constant(null)),
-							Expression.Call(element, IDisposableDispose)
+							Expression.ReferenceNotEqual(enumerator, Expression.Constant(null)),
+							Expression.Call(enumerator, IDisposableDispose)
 						)
 					);
 				}
@@ -311,16 +311,16 @@ namespace FluentStatement
 				{
 					// Unknown at compile time, so the type test happens at run time.
 					var disp = Expression.Variable(typeof(IDisposable));
-					vars2.Add(disp);
+					finallyVars.Add(disp);
 
-					blocks2.Add(
+					finallyBlocks.Add(
 						Expression.Assign(
 							disp,
-							Expression.TypeAs(element, typeof(IDisposable))
+							Expression.TypeAs(enumerator, typeof(IDisposable))
 						)
 					);
 
-					blocks2.Add(
+					finallyBlocks.Add(
 						Expression.IfThen(
 							Expression.ReferenceNotEqual(disp, Expression.Constant(null)),
 							Expression.Call(disp, IDisposableDispose)
@@ -336,13 +336,13 @@ namespace FluentStatement
 				this.ContinueLabel
 			);
 
-			var result = Expression.Block(
+			return Expression.Block(
 				vars,
 				new Expression[] {
 					Expression.Block(
 						new Expression[] {
 							Expression.Assign(
-								element,
+								enumerator,
 								Expression.Call(
 									TypeEx.IsNullable(Enumerable.Type) ? Expression.Property(Enumerable, Enumerable.Type.GetProperty("Value")) : Enumerable,
 									GetEnumerator
@@ -351,16 +351,14 @@ namespace FluentStatement
 							istryfinally ? Expression.TryFinally(
 								loop,
 								Expression.Block(
-									vars2,
-									blocks2
+									finallyVars,
+									finallyBlocks
 								)
 							) : loop
 						}
 					)
 				}
 			);
-
-			return result;
 		}
 
 		protected Expression ForEachTArrayStatement()
@@ -373,7 +371,7 @@ namespace FluentStatement
 
 			var vars = new[] { loopvar, loopint, loopitem };
 
-			var result = Expression.Block(
+			return Expression.Block(
 				vars,
 				new Expression[] {
 					Expression.Assign(loopvar, this.Enumerable),
@@ -396,8 +394,6 @@ namespace FluentStatement
 					)
 				}
 			);
-
-			return result;
 		}
 	}
 }

@@ -94,23 +94,23 @@ namespace FluentStatement
       ParameterExpression ok = this.Body.Parameters[0];
       // The object is evaluated once into a local, so the same instance is passed to TryEnter and
       // Exit even if the expression would yield another value on re-evaluation.
-      ParameterExpression parameter = Expression.Variable(Object.Type);
-      var parameters = new[] { parameter, ok };
+      ParameterExpression @object = Expression.Variable(Object.Type);
+      var variables = new[] { @object, ok };
 
-      Expression expression = Expression.Block(
-        parameters,
+      return Expression.Block(
+        variables,
 
         Expression.Assign(ok, Expression.Constant(false)),
 
         Expression.TryFinally(
           Expression.Block(
             Expression.Assign(
-              parameter,
+              @object,
               Object
               ),
             Expression.Call(
               Timeout.Type == typeof(Int32) ? MonitorTryEnterInt32 : MonitorTryEnterTimeSpan,
-              parameter,
+              @object,
               Timeout,
               ok
               ),
@@ -120,13 +120,11 @@ namespace FluentStatement
             ok,
             Expression.Call(
               MonitorExit,
-              parameter
+              @object
               )
             )
           )
         );
-
-      return expression;
     }
 
     #region Static Methods

@@ -24,12 +24,12 @@ namespace FluentStatement
             if (body == null)
                 throw new ArgumentNullException("body");
 
-            LambdaExpression lambda2 = body as LambdaExpression;
-            if (lambda2 != null)
+            LambdaExpression lambda = body as LambdaExpression;
+            if (lambda != null)
             {
                 // A lambda body must take exactly one IDisposable-compatible parameter, which gets
                 // bound to the resource. Any other body is used as written.
-                if (lambda2.Parameters.Count != 1 || !typeof(IDisposable).IsAssignableFrom(lambda2.Parameters[0].Type))
+                if (lambda.Parameters.Count != 1 || !typeof(IDisposable).IsAssignableFrom(lambda.Parameters[0].Type))
                     throw new ArgumentException("body");
             }
 
