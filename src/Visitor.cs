@@ -182,8 +182,7 @@ namespace FluentStatement
         /// </summary>
         protected Expression StartStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
         {
-            var body = VisitBodyLambda(node.Arguments[0]);
-            return body;
+            return VisitBodyLambda(node.Arguments[0]);
         }
 
         protected Expression EmptyStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
@@ -208,8 +207,7 @@ namespace FluentStatement
         protected Expression ReturnStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
         {
             ReturnLabelUsed = true;
-            var @return = Expression.Return(ReturnLabel);
-            return @return;
+            return Expression.Return(ReturnLabel);
         }
 
         protected Expression ReturnTStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
@@ -218,8 +216,7 @@ namespace FluentStatement
             var value = Visit(node.Arguments[0]);
             // The return carries the visited value's type. When there is no value it falls back to
             // void, so a null argument still builds a valid Return node.
-            var @return = Expression.Return(ReturnLabel, value, value != null ? value.Type : typeof(void));
-            return @return;
+            return Expression.Return(ReturnLabel, value, value != null ? value.Type : typeof(void));
         }
 
         protected Expression InvokeStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
@@ -270,8 +267,7 @@ namespace FluentStatement
         protected Expression BlockStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
         {
             // Block with no locals is only a grouping. A null body gives an empty expression.
-            var body = Visit(node.Arguments[0]) ?? Expression.Empty();
-            return body;
+            return Visit(node.Arguments[0]) ?? Expression.Empty();
         }
 
         protected Expression BlockTStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
@@ -317,8 +313,7 @@ namespace FluentStatement
             var variable = FixIndexers(Visit(node.Arguments[0]));
             var value = Visit(node.Arguments[1]);
             // A null value assigns default(T) of the target's type.
-            var assign = Expression.Assign(variable, value ?? Expression.Default(variable.Type));
-            return assign;
+            return Expression.Assign(variable, value ?? Expression.Default(variable.Type));
         }
 
         protected Expression PreIncrementTStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
@@ -326,45 +321,39 @@ namespace FluentStatement
             // The target goes through FixIndexers for the same reason as in Assign: increment and
             // decrement nodes need an assignable operand.
             var variable = FixIndexers(Visit(node.Arguments[0]));
-            var increment = Expression.PreIncrementAssign(variable);
-            return increment;
+            return Expression.PreIncrementAssign(variable);
         }
 
         protected Expression PreDecrementTStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
         {
             var variable = FixIndexers(Visit(node.Arguments[0]));
-            var decrement = Expression.PreDecrementAssign(variable);
-            return decrement;
+            return Expression.PreDecrementAssign(variable);
         }
 
         protected Expression PostIncrementTStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
         {
             var variable = FixIndexers(Visit(node.Arguments[0]));
-            var increment = Expression.PostIncrementAssign(variable);
-            return increment;
+            return Expression.PostIncrementAssign(variable);
         }
 
         protected Expression PostDecrementTStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
         {
             var variable = FixIndexers(Visit(node.Arguments[0]));
-            var decrement = Expression.PostDecrementAssign(variable);
-            return decrement;
+            return Expression.PostDecrementAssign(variable);
         }
 
         protected Expression IncreaseTStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
         {
             var variable = FixIndexers(Visit(node.Arguments[0]));
             var value = Visit(node.Arguments[1]);
-            var expression = Expression.AddAssign(variable, value);
-            return expression;
+            return Expression.AddAssign(variable, value);
         }
 
         protected Expression DecreaseTStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
         {
             var variable = FixIndexers(Visit(node.Arguments[0]));
             var value = Visit(node.Arguments[1]);
-            var expression = Expression.SubtractAssign(variable, value);
-            return expression;
+            return Expression.SubtractAssign(variable, value);
         }
 
         /// <summary>
@@ -402,8 +391,7 @@ namespace FluentStatement
             else
                 target = Expression.Label(labelName);
             Labels.Add(labelName, target);
-            var label = Expression.Label(target);
-            return label;
+            return Expression.Label(target);
         }
 
         protected Expression GotoStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
@@ -418,8 +406,7 @@ namespace FluentStatement
                 target = Expression.Label(labelName);
                 MissingLabels.Add(labelName, target);
             }
-            var gotoExpression = Expression.Goto(target);
-            return gotoExpression;
+            return Expression.Goto(target);
         }
 
         protected Expression WhileStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
@@ -437,8 +424,7 @@ namespace FluentStatement
                 // A loop body must be void. A body with a value is wrapped so its value is
                 // discarded.
                 var bodyv = MakeVoid(body);
-                var @while = ExpressionEx.While(condition, bodyv, breakTarget, continueTarget);
-                return @while;
+                return ExpressionEx.While(condition, bodyv, breakTarget, continueTarget);
             }
             finally
             {
@@ -456,8 +442,7 @@ namespace FluentStatement
                 var body = ExpressionOfType<Expression>(Visit(node.Arguments[0])) ?? Expression.Empty();
                 var bodyv = MakeVoid(body);
                 var condition = Visit(node.Arguments[1]);
-                var doWhile = ExpressionEx.DoWhile(bodyv, condition, breakTarget, continueTarget);
-                return doWhile;
+                return ExpressionEx.DoWhile(bodyv, condition, breakTarget, continueTarget);
             }
             finally
             {
@@ -475,8 +460,7 @@ namespace FluentStatement
                 var body = ExpressionOfType<Expression>(Visit(node.Arguments[0])) ?? Expression.Empty();
                 var bodyv = MakeVoid(body);
                 var condition = Visit(node.Arguments[1]);
-                var doUntil = ExpressionEx.DoUntil(bodyv, condition, breakTarget, continueTarget);
-                return doUntil;
+                return ExpressionEx.DoUntil(bodyv, condition, breakTarget, continueTarget);
             }
             finally
             {
@@ -565,8 +549,7 @@ namespace FluentStatement
                 // The body is rebuilt as a lambda over the original item parameter, so the foreach
                 // helper can bind each element to that parameter.
                 var lambda = Expression.Lambda(bodyvv, body.Parameters);
-                var @for = ExpressionEx.ForEach(enumerable, lambda, breakTarget, continueTarget);
-                return @for;
+                return ExpressionEx.ForEach(enumerable, lambda, breakTarget, continueTarget);
             }
             finally
             {
@@ -576,14 +559,12 @@ namespace FluentStatement
 
         protected Expression BreakStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
         {
-            var @break = Expression.Break(Breaks.Peek().Item1);
-            return @break;
+            return Expression.Break(Breaks.Peek().Item1);
         }
 
         protected Expression ContinueStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
         {
-            var @continue = Expression.Continue(Breaks.Peek().Item2);
-            return @continue;
+            return Expression.Continue(Breaks.Peek().Item2);
         }
 
         protected Expression IfElseStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
@@ -595,8 +576,7 @@ namespace FluentStatement
             // Only the If overload with an else branch has a third argument. Without one, an empty
             // expression is the else branch.
             var ifFalse = node.Arguments.Count > 2 ? Visit(node.Arguments[2]) : null;
-            var @if = Expression.IfThenElse(condition, ifTrue, ifFalse ?? Expression.Empty());
-            return @if;
+            return Expression.IfThenElse(condition, ifTrue, ifFalse ?? Expression.Empty());
         }
 
         protected Expression IfElseIfStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
@@ -705,16 +685,14 @@ namespace FluentStatement
                 resultType = FindCommonType(new[] { defaultBody }.Concat(caseExpressions.Select(p => p.Body)));
             else
                 resultType = typeof(void);
-            var @switch = Expression.Switch(resultType, switchValue, defaultBody, null, caseExpressions);
-            return @switch;
+            return Expression.Switch(resultType, switchValue, defaultBody, null, caseExpressions);
         }
 
         protected Expression LockStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
         {
             var @object = Visit(node.Arguments[0]);
             var body = Visit(node.Arguments[1]);
-            var @lock = ExpressionEx.Lock(@object, body);
-            return @lock;
+            return ExpressionEx.Lock(@object, body);
         }
 
         protected Expression TryLockStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
@@ -726,8 +704,7 @@ namespace FluentStatement
             // When the lambda has no body, an empty lambda over a bool parameter is built to keep
             // the delegate shape TryLock expects.
             var function = body != null ? Expression.Lambda(body, lambda.Parameters) : Expression.Lambda(Expression.Empty(), Expression.Parameter(typeof(bool)));
-            var @lock = ExpressionEx.TryLock(@object, timeout, function);
-            return @lock;
+            return ExpressionEx.TryLock(@object, timeout, function);
         }
 
         protected Expression UsingTStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
@@ -737,20 +714,17 @@ namespace FluentStatement
             var lambdaBody = VisitBodyLambda(lambda);
             // When the lambda has no body, an empty expression is passed in place of a lambda.
             var function = lambdaBody == null ? Expression.Empty() : (Expression)Expression.Lambda(lambdaBody, lambda.Parameters);
-            var @using = ExpressionEx.Using(disposable, function);
-            return @using;
+            return ExpressionEx.Using(disposable, function);
         }
 
         protected Expression ThrowStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
         {
-            var @throw = Expression.Throw(Visit(node.Arguments[0]));
-            return @throw;
+            return Expression.Throw(Visit(node.Arguments[0]));
         }
 
         protected Expression RethrowStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
         {
-            var rethrow = Expression.Rethrow();
-            return rethrow;
+            return Expression.Rethrow();
         }
 
         protected Expression TryCatchFinallyStatement(MethodCallExpression node, Type declaringType, MethodInfo method)
@@ -852,8 +826,7 @@ namespace FluentStatement
                 resultType = tryStatement.Type;
             else
                 resultType = FindCommonType(new[] { tryStatement }.Concat(catchs.Select(p => p.Body)));
-            var statement = Expression.MakeTry(resultType, tryStatement, finallyStatement, null, catchs);
-            return statement;
+            return Expression.MakeTry(resultType, tryStatement, finallyStatement, null, catchs);
         }
 
         #endregion
@@ -889,8 +862,7 @@ namespace FluentStatement
                 return expression;
             else
             {
-                var block = Expression.Block(typeof(void), expression);
-                return block;
+                return Expression.Block(typeof(void), expression);
             }
         }
 
@@ -910,8 +882,7 @@ namespace FluentStatement
             // plain call.
             if (!Methods.TryGetValue(method, out del))
                 throw new NotSupportedException();
-            var expression = del(this, node, declaringType, method);
-            return expression;
+            return del(this, node, declaringType, method);
         }
 
         protected override Expression VisitMethodCall(MethodCallExpression node)
@@ -950,8 +921,7 @@ namespace FluentStatement
                     return statements.Pop();
                 return Expression.Block(statements);
             }
-            var expression = base.VisitMethodCall(node);
-            return expression;
+            return base.VisitMethodCall(node);
         }
 
         protected override Expression VisitParameter(ParameterExpression node)
