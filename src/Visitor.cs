@@ -601,7 +601,7 @@ namespace FluentStatement
                 // Tuple<bool, Statement>. Any other form throws.
                 if (cases.Expressions[i] is MethodCallExpression call && (call.Method == TupleBoolActionCreate || call.Method == MakeIf))
                     arguments = call.Arguments;
-                else if (cases.Expressions[i] is NewExpression @new && @new.Type == typeof(Tuple<bool, Statement>) && @new != null)
+                else if (cases.Expressions[i] is NewExpression @new && @new.Type == typeof(Tuple<bool, Statement>))
                     arguments = @new.Arguments;
                 else
                     throw new NotSupportedException();
@@ -792,10 +792,10 @@ namespace FluentStatement
                     else
                         throw new NotSupportedException();
                     // The exception type must visit to a constant.
-                    var type = ExpressionOfType<ConstantExpression>(Visit(arguments[0]));
-                    if (type == null)
+                    var constant = ExpressionOfType<ConstantExpression>(Visit(arguments[0]));
+                    if (constant == null)
                         throw new NotSupportedException();
-                    var value = (Type)type.Value;
+                    var value = (Type)constant.Value;
                     var lambda = ExpressionOfType<LambdaExpression>(arguments[1]);
                     var filterType = lambda != null ? lambda.Parameters[0].Type : null;
                     // The handler's parameter type must accept the caught type. For example,
